@@ -23,13 +23,13 @@ internal static class Program
     {
         try
         {
-            if (AppInstance.GetActivatedEventArgs() is not ShareTargetActivatedEventArgs args_)
+            if (AppInstance.GetActivatedEventArgs() is not ShareTargetActivatedEventArgs shareArgs)
             {
                 // Launched some other way (e.g. double-clicked). Nothing to do.
                 return 0;
             }
 
-            return ShareIngest.RunAsync(args_.ShareOperation).GetAwaiter().GetResult();
+            return ShareIngest.RunAsync(shareArgs.ShareOperation).GetAwaiter().GetResult();
         }
         catch (Exception e)
         {
