@@ -1,13 +1,10 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Activation;
-using Windows.ApplicationModel.DataTransfer;
 using Windows.ApplicationModel.DataTransfer.ShareTarget;
 using Windows.Storage;
-using WinRT;
 
 // AnyBuddyShare — the tiny process Windows launches when someone puts
 // AnyBuddy into its Share sheet (right-click a file → Share → AnyBuddy).

@@ -111,7 +111,3 @@ namespace Windows.Storage
         internal string Path { get; }
     }
 }
-
-namespace WinRT
-{
-}
